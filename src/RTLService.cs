@@ -1271,7 +1271,6 @@ namespace RTL
 
                 case "آ":
                 case "ﺁ":
-                case "آ":
                     return CheckExceptions(chars, ref i, "0xFE81", "0xFE81", "0xFE82", "0xFE82");
 
                 case "ب":
