@@ -660,8 +660,9 @@ namespace RTL
         /// <summary>
         /// Reorders the word and space runs of one sentence. Consecutive RTL runs gather in a
         /// pending list; a direction change flushes that list. Under Forward, each RTL run is
-        /// inserted at the front, so its words reverse while LTR words keep their order. Example,
-        /// LTR base, Forward: L1 sp R1 sp R2 becomes L1 sp R2 sp R1.
+        /// inserted at the front of that list, so its words reverse while LTR words keep their
+        /// order, and an LTR base appends the list in place. Example, LTR base, Forward:
+        /// L1 sp R1 sp R2 sp L2 becomes L1 sp R2 sp R1 sp L2.
         /// </summary>
         static List<Segment> RearrangeSegments(List<Segment> segments)
         {
@@ -699,10 +700,11 @@ namespace RTL
                 }
                 else if (segment.State.IsWhiteSpace)
                 {
-                    // Whitespace joins an RTL run when the previous word was RTL, or, in an RTL
-                    // base, when the next one is. Otherwise it stays in reading order with the LTR
-                    // words.
-                    if (lastState == "RTL" || (lastState == "LTR" && isNextRTL && !isLTR))
+                    // Whitespace joins the front of the pending RTL run when the previous word
+                    // was RTL and the run goes on, or, in an RTL base, when either neighbour is
+                    // RTL. Otherwise it is added in reading order, so in an LTR base the space
+                    // after a run stays after it.
+                    if ((lastState == "RTL" && (isNextRTL || !isLTR)) || (lastState == "LTR" && isNextRTL && !isLTR))
                     {
                         if (_convertDirection == ConvertDirection.Backward)
                         {
@@ -767,7 +769,8 @@ namespace RTL
                     {
                         if (lastState == "RTL")
                         {
-                            if (_convertDirection == ConvertDirection.Backward)
+                            // An LTR base places the run where it stands, as the other flushes do.
+                            if (isLTR || _convertDirection == ConvertDirection.Backward)
                             {
                                 newSegments.AddRange(spaceSegments);
                             }

@@ -37,6 +37,8 @@ namespace RTL.Tests
         }
 
         [Theory]
+        [InlineData("Hello سلام دنیا world", "Hello ﺎﻴﻧﺩ ﻡﻼﺳ world")]
+        [InlineData("Hello سلام world", "Hello ﻡﻼﺳ world")]
         [InlineData("سلام Hello world دنیا", "ﺎﻴﻧﺩ Hello world ﻡﻼﺳ")]
         [InlineData("«سلام» گفت.", ".ﺖﻔﮔ «ﻡﻼﺳ»")]
         [InlineData("(שלום) עולם", "םלוע (םולש)")]
