@@ -103,6 +103,8 @@ namespace RTL.Tests
             Assert.Equal(RTLService.Convert("سلام دنیا") + "\nHello world", RTLService.ConvertWordWrap(twoLines, 1000));
             Assert.True(RTLService.ConvertWordWrap(LongPersian, 60).Split('\n').Length >
                         RTLService.ConvertWordWrap(LongPersian, 100).Split('\n').Length);
+            Assert.True(RTLService.ConvertWordWrap(LongPersian, 100, new UnityFontInfo { FontSize = 24 }).Split('\n').Length >
+                        RTLService.ConvertWordWrap(LongPersian, 100).Split('\n').Length);
             Assert.EndsWith("\n", RTLService.ConvertWordWrap(twoLines + "\n", 1000));
             Assert.Equal("", RTLService.ConvertWordWrap("", 100));
             Assert.Equal("", RTLService.ConvertWordWrap(null, 100));
