@@ -155,13 +155,13 @@ namespace RTL
 
                 rtlStrWordWrap = stringBuilder.ToString();
 
-                // AppendLine leaves a break after the last line. The last character is dropped
-                // when it is '\n', unless the input itself ended with "\n".
+                // AppendLine leaves a line break after the last line. It is dropped unless the
+                // input itself ended with "\n".
                 if (!input.EndsWith("\n"))
                 {
-                    if (rtlStrWordWrap.EndsWith("\n"))
+                    if (rtlStrWordWrap.EndsWith(Environment.NewLine))
                     {
-                        rtlStrWordWrap = rtlStrWordWrap.Substring(0, rtlStrWordWrap.Length - 1);
+                        rtlStrWordWrap = rtlStrWordWrap.Substring(0, rtlStrWordWrap.Length - Environment.NewLine.Length);
                     }
                 }
 
