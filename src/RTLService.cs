@@ -904,11 +904,11 @@ namespace RTL
 
         /// <summary>
         /// These hold joining state between CheckExceptions calls. lastPosition is the form given
-        /// to the previous letter ("begin", "middle" or "end"), and lastArabicLetter is the form
+        /// to the previous letter ("begin", "middle" or "end"), and lastLastPosition is the form
         /// before that. They are reset per segment and at every space.
         /// </summary>
         static string lastPosition = "";
-        static string lastArabicLetter = "";
+        static string lastLastPosition = "";
 
         /// <summary>
         /// Shapes one sentence segment. It splits the text into word and space runs and reorders
@@ -920,7 +920,7 @@ namespace RTL
             // Joining state must not leak from the previous segment. Otherwise the first letter
             // here could be shaped as if it joined the last letter there.
             lastPosition = "";
-            lastArabicLetter = "";
+            lastLastPosition = "";
 
             if (segment == null || segment.Content == null || segment.Content.Length == 0)
             {
@@ -1020,7 +1020,7 @@ namespace RTL
             // A space breaks joining, so the letters on either side start fresh.
             if (currChar == ' ')
             {
-                lastArabicLetter = lastPosition = "";
+                lastLastPosition = lastPosition = "";
                 lastPosition = "";
                 return " ";
             }
@@ -1561,7 +1561,7 @@ namespace RTL
         /// Picks one of four forms for the character at index from its neighbours. '\0' in any
         /// neighbour slot means "none". When ConvertToRTL has reversed the array, index-1 holds the
         /// character that follows in reading order. Every return except solo records the form in
-        /// lastPosition and moves the previous value to lastArabicLetter, so a solo result leaves
+        /// lastPosition and moves the previous value to lastLastPosition, so a solo result leaves
         /// both untouched.
         /// </summary>
         static string CheckExceptions(ArrayList chars, ref int index, string solo, string begin, string middle,
@@ -1623,34 +1623,34 @@ namespace RTL
 
             bool lastLastIsLetter = lastLastChar != '\0' && lastLastChar != ' ' && !Common.IsPunctuationMarks(lastLastChar);
             // Only characters outside the separated set may take the middle form below.
-            bool isCurrCharDoNotNeedToFix = !Common.IsRTLSeparatedChar(currentChar);
+            bool currentCanConnect = !Common.IsRTLSeparatedChar(currentChar);
 
             // && binds tighter than ||, so this reads: next is a joining letter, or next is a
             // vowel followed by a joining letter. A vowel is looked through to the letter behind
             // it.
-            var nextIsCharactableToConnect =
+            var nextCanConnect =
                 (nextIsLetter && !Common.IsRTLSeparatedChar(nextChar) ||
                  (nextIsLetter && Common.IsRTLVowel(nextChar)) && nextNextIsLetter &&
                  !Common.IsRTLSeparatedChar(nextNextChar));
 
-            var sliblingNextCharacterIsSeparated =
+            var nextNextCanConnect =
                 nextNextIsLetter && !Common.IsRTLSeparatedChar(nextNextChar) ||
                 (nextNextIsLetter && Common.IsRTLVowel(nextNextChar)) && nextNextNextIsLetter &&
                 !Common.IsRTLSeparatedChar(nextNextNextChar);
 
             // True when the letter at index-1 took an end or middle form. It is also true when
             // index-1 is a vowel and the letter before it took one of those forms, which
-            // lastArabicLetter tracks.
-            var currentCharIsStartingNewWord = (lastIsLetter && (lastPosition == "end" || lastPosition == "middle")) ||
-                                               (lastIsLetter && lastLastIsLetter && Common.IsRTLVowel(lastChar) &&
-                                                (lastArabicLetter == "end" || lastArabicLetter == "middle"));
+            // lastLastPosition tracks.
+            var lastJoinsCurrent = (lastIsLetter && (lastPosition == "end" || lastPosition == "middle")) ||
+                                   (lastIsLetter && lastLastIsLetter && Common.IsRTLVowel(lastChar) &&
+                                    (lastLastPosition == "end" || lastLastPosition == "middle"));
 
 
             var lamalefsData = "";
 
             //Lam Alef
             if (Common.IsLamAlef(currentChar, nextChar, nextNextChar, nextNextNextChar,
-                sliblingNextCharacterIsSeparated,
+                nextNextCanConnect,
                 out lamalefsData))
 
             {
@@ -1665,7 +1665,7 @@ namespace RTL
                     chars[index + 1] = ConvertToUnicode(lamalefsData)[0];
                     chars[index] = ConvertToUnicode(lamalefsData)[0];
 
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "end";
                 }
 
@@ -1681,50 +1681,50 @@ namespace RTL
                 // Begin form applies whenever a letter sits at index-1 but none at index+1.
                 if (!nextIsLetter)
                 {
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "begin";
                     return begin;
                 }
 
-                if (!nextIsCharactableToConnect && currentCharIsStartingNewWord)
+                if (!nextCanConnect && lastJoinsCurrent)
                 {
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "begin";
                     return begin;
                 }
             }
 
             //Middle
-            if (isCurrCharDoNotNeedToFix && nextIsCharactableToConnect && currentCharIsStartingNewWord)
+            if (currentCanConnect && nextCanConnect && lastJoinsCurrent)
             {
-                lastArabicLetter = lastPosition;
+                lastLastPosition = lastPosition;
                 lastPosition = "middle";
                 return middle;
             }
 
             //End
-            if (nextIsCharactableToConnect)
+            if (nextCanConnect)
             {
                 // End form applies when only index+1 can join, when the current character is a
                 // separated one (it cannot be middle), or when index-1 did not leave a joinable
                 // form.
                 if (!lastIsLetter)
                 {
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "end";
                     return end;
                 }
 
                 if (Common.IsRTLSeparatedChar(currentChar))
                 {
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "end";
                     return end;
                 }
 
-                if (!currentCharIsStartingNewWord)
+                if (!lastJoinsCurrent)
                 {
-                    lastArabicLetter = lastPosition;
+                    lastLastPosition = lastPosition;
                     lastPosition = "end";
                     return end;
                 }
