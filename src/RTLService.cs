@@ -668,7 +668,7 @@ namespace RTL
         {
             var newSegments = new List<Segment>();
 
-            var spaceSegments = new List<Segment>();
+            var pendingSegments = new List<Segment>();
 
             string lastState = "LTR";
 
@@ -708,16 +708,16 @@ namespace RTL
                     {
                         if (_convertDirection == ConvertDirection.Backward)
                         {
-                            spaceSegments.Add(segment);
+                            pendingSegments.Add(segment);
                         }
                         else
                         {
-                            spaceSegments.Insert(0, segment);
+                            pendingSegments.Insert(0, segment);
                         }
                     }
                     else
                     {
-                        spaceSegments.Add(segment);
+                        pendingSegments.Add(segment);
                     }
 
                     if (lastState == "")
@@ -733,7 +733,7 @@ namespace RTL
                         {
                             if (isLTR)
                             {
-                                newSegments.AddRange(spaceSegments);
+                                newSegments.AddRange(pendingSegments);
                             }
                             else
                             {
@@ -742,24 +742,24 @@ namespace RTL
                                 // keeps them in reading order.
                                 if (_convertDirection == ConvertDirection.Backward)
                                 {
-                                    newSegments.AddRange(spaceSegments);
+                                    newSegments.AddRange(pendingSegments);
                                 }
                                 else
                                 {
-                                    newSegments.InsertRange(0, spaceSegments);
+                                    newSegments.InsertRange(0, pendingSegments);
                                 }
                             }
 
-                            spaceSegments.Clear();
+                            pendingSegments.Clear();
                         }
 
                         if (_convertDirection == ConvertDirection.Backward)
                         {
-                            spaceSegments.Add(segment);
+                            pendingSegments.Add(segment);
                         }
                         else
                         {
-                            spaceSegments.Insert(0, segment);
+                            pendingSegments.Insert(0, segment);
                         }
 
                         lastState = "RTL";
@@ -772,17 +772,17 @@ namespace RTL
                             // An LTR base places the run where it stands, as the other flushes do.
                             if (isLTR || _convertDirection == ConvertDirection.Backward)
                             {
-                                newSegments.AddRange(spaceSegments);
+                                newSegments.AddRange(pendingSegments);
                             }
                             else
                             {
-                                newSegments.InsertRange(0, spaceSegments);
+                                newSegments.InsertRange(0, pendingSegments);
                             }
 
-                            spaceSegments.Clear();
+                            pendingSegments.Clear();
                         }
 
-                        spaceSegments.Add(segment);
+                        pendingSegments.Add(segment);
                         lastState = "LTR";
                     }
                 }
@@ -790,25 +790,25 @@ namespace RTL
 
             // Whatever is still pending is flushed by the same placement rules as a mid-sentence
             // change.
-            if (spaceSegments.Count > 0)
+            if (pendingSegments.Count > 0)
             {
                 if (isLTR)
                 {
-                    newSegments.AddRange(spaceSegments);
+                    newSegments.AddRange(pendingSegments);
                 }
                 else
                 {
                     if (_convertDirection == ConvertDirection.Backward)
                     {
-                        newSegments.AddRange(spaceSegments);
+                        newSegments.AddRange(pendingSegments);
                     }
                     else
                     {
-                        newSegments.InsertRange(0, spaceSegments);
+                        newSegments.InsertRange(0, pendingSegments);
                     }
                 }
 
-                spaceSegments.Clear();
+                pendingSegments.Clear();
             }
 
             return newSegments;
