@@ -173,13 +173,13 @@ namespace RTL
             }
         }
 
-        static string CovertNumbersToSelectedFormat(string input)
+        static string ConvertNumbersToSelectedFormat(string input)
         {
             var result = "";
 
             for (int i = 0; i < input.Length; i++)
             {
-                result += ConvertNumbersToFarsiNumbers(input[i]).ToString();
+                result += ConvertDigitToSelectedFormat(input[i]).ToString();
             }
 
             return result;
@@ -190,7 +190,7 @@ namespace RTL
         /// separate Arabic and Farsi glyphs here. Eastern digits stay as typed under Arabic, Farsi
         /// or Context, and become Latin otherwise. Other characters are returned unchanged.
         /// </summary>
-        static char ConvertNumbersToFarsiNumbers(char ch)
+        static char ConvertDigitToSelectedFormat(char ch)
         {
             switch (ch.ToString())
             {
@@ -831,12 +831,12 @@ namespace RTL
                 bool nextCharIsLtr = i + 1 < input.Length && Common.IsAnyLTR(input[i + 1]);
                 bool prevCharIsLtr = i - 1 >= 0 && Common.IsAnyLTR(input[i - 1]);
 
-                bool isCurrenCharNeedsSplit = "«»],</>`~!@#$%^&*()_+.÷×=:-\\|[!}{?،﴾﴿\u06DD۞؟.;'\"؛ـ٬٫؍٪؞٭۩؎؏ﷻﷺ".Contains(currChar);
+                bool isCurrentCharNeedsSplit = "«»],</>`~!@#$%^&*()_+.÷×=:-\\|[!}{?،﴾﴿\u06DD۞؟.;'\"؛ـ٬٫؍٪؞٭۩؎؏ﷻﷺ".Contains(currChar);
                 // A listed character stays inside the text when the characters on both sides pass
                 // Common.IsAnyLTR. For example, the '-' in "a-b" does not split it.
-                bool skipCurrentCharArrangement = isCurrenCharNeedsSplit && prevCharIsLtr && nextCharIsLtr;
+                bool skipCurrentCharArrangement = isCurrentCharNeedsSplit && prevCharIsLtr && nextCharIsLtr;
 
-                if (isCurrenCharNeedsSplit && skipCurrentCharArrangement == false)
+                if (isCurrentCharNeedsSplit && skipCurrentCharArrangement == false)
                 {
                     AddNewSentence(brokenSentences, currentText.ToString());
                     AddDelimiter(brokenSentences, currChar);
@@ -856,7 +856,7 @@ namespace RTL
             return brokenSentences;
         }
 
-        static void AddNewSentence(List<Segment> brokenSentectes, string sentence)
+        static void AddNewSentence(List<Segment> brokenSentences, string sentence)
         {
             var phraseState = Common.GenerateTextState(sentence);
 
@@ -867,10 +867,10 @@ namespace RTL
                 Content = sentence
             };
 
-            brokenSentectes.Add(segment);
+            brokenSentences.Add(segment);
         }
 
-        static void AddSpaceBetweenText(List<Segment> brokenSentectes, string spaces)
+        static void AddSpaceBetweenText(List<Segment> brokenSentences, string spaces)
         {
             var phraseState = Common.GenerateTextState(spaces);
 
@@ -881,13 +881,13 @@ namespace RTL
                 Content = spaces
             };
 
-            brokenSentectes.Add(segment);
+            brokenSentences.Add(segment);
         }
 
         /// <summary>
         /// The null State is what marks a delimiter for Convert and keeps it out of shaping.
         /// </summary>
-        static void AddDelimiter(List<Segment> brokenSentectes, string currChar)
+        static void AddDelimiter(List<Segment> brokenSentences, string currChar)
         {
             if (currChar != null && currChar.Length > 0)
             {
@@ -898,7 +898,7 @@ namespace RTL
                     State = null
                 };
 
-                brokenSentectes.Add(segment);
+                brokenSentences.Add(segment);
             }
         }
 
