@@ -148,8 +148,7 @@ namespace RTL
 
                     foreach (var item in lineBrokenTextArrayList)
                     {
-                        var item2 = ReverseString(item);
-                        stringBuilder.AppendLine(item2);
+                        stringBuilder.AppendLine(ReverseString(item));
                     }
                 }
 
@@ -955,7 +954,7 @@ namespace RTL
                 bool hasRTLChar = currSegment.HasAnyRTLCharOrNumber(_numberFormat);
                 var chars = new ArrayList(currSegment.Content.ToCharArray());
 
-                StringBuilder stringBuilder = new StringBuilder();;
+                StringBuilder stringBuilder = new StringBuilder();
 
                 int i = 0;
 
@@ -1021,7 +1020,6 @@ namespace RTL
             if (currChar == ' ')
             {
                 lastLastPosition = lastPosition = "";
-                lastPosition = "";
                 return " ";
             }
 
@@ -1601,7 +1599,7 @@ namespace RTL
             }
 
             if (index + 3 <= chars.Count - 1 && (char) chars[index + 3] != '\0' && nextChar != '\0' &&
-                nextNextChar != '\0' && chars[(index + 3)] != null)
+                nextNextChar != '\0' && chars[index + 3] != null)
             {
                 nextNextNextChar = (char) chars[index + 3];
             }
