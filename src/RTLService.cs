@@ -438,15 +438,15 @@ namespace RTL
 
             List<int> wrapIndex = new List<int>(); // Stores the index at which the word got wrapped
             GUIContent aContent = new GUIContent(aText); // save us some GC
-            float lastDifference = aStyle.GetCursorPixelPosition(aRect, aContent, 0).y;
+            float lastCursorY = aStyle.GetCursorPixelPosition(aRect, aContent, 0).y;
 
             for (int i = 1; i < aText.Length; i++)
             {
-                float newDifference = aStyle.GetCursorPixelPosition(aRect, aContent, i).y;
+                float newCursorY = aStyle.GetCursorPixelPosition(aRect, aContent, i).y;
 
-                if (newDifference > lastDifference) // we wrapped the line
+                if (newCursorY > lastCursorY) // we wrapped the line
                 {
-                    lastDifference = newDifference;
+                    lastCursorY = newCursorY;
                     wrapIndex.Add(i);
                 }
             }
