@@ -6,8 +6,8 @@ using Xunit;
 namespace RTL.Tests
 {
     /// <summary>
-    /// The jobs of ../shared/JOBS.md through RTLService's public calls, then the rules they rest
-    /// on. Expected strings are in display order, in presentation forms.
+    /// RTLService's public calls, then the rules they rest on. Expected strings are in display
+    /// order, in presentation forms.
     /// </summary>
     public class RTLServiceTests
     {
@@ -20,7 +20,7 @@ namespace RTL.Tests
         [InlineData("الله", "ﷲ")]
         [InlineData("", "")]
         [InlineData(null, "")]
-        public void J1_ShapesArabicAndPersian(string input, string expected)
+        public void ShapesArabicAndPersian(string input, string expected)
         {
             Assert.Equal(expected, RTLService.Convert(input));
         }
@@ -31,7 +31,7 @@ namespace RTL.Tests
         [InlineData("عدد 123 و 456 و ۷۸", NumberFormat.Arabic, "۷۸ ﻭ ٤٥٦ ﻭ ١٢٣ ﺩﺪﻋ")]
         [InlineData("عدد 123 و 456 و ۷۸", NumberFormat.Farsi, "۷۸ ﻭ ۴۵۶ ﻭ ١٢٣ ﺩﺪﻋ")]
         [InlineData("عدد 3.14 است", NumberFormat.Context, "ﺖﺳﺍ 3.14 ﺩﺪﻋ")]
-        public void J2_DigitsInChosenFormat(string input, NumberFormat format, string expected)
+        public void DigitsInChosenFormat(string input, NumberFormat format, string expected)
         {
             Assert.Equal(expected, RTLService.Convert(input, format));
         }
@@ -42,7 +42,7 @@ namespace RTL.Tests
         [InlineData("سلام Hello world دنیا", "ﺎﻴﻧﺩ Hello world ﻡﻼﺳ")]
         [InlineData("«سلام» گفت.", ".ﺖﻔﮔ «ﻡﻼﺳ»")]
         [InlineData("(שלום) עולם", "םלוע (םולש)")]
-        public void J3_MixedDirectionsPunctuationAndHebrew(string input, string expected)
+        public void MixedDirectionsPunctuationAndHebrew(string input, string expected)
         {
             Assert.Equal(expected, RTLService.Convert(input));
         }
@@ -50,7 +50,7 @@ namespace RTL.Tests
         [Theory]
         [InlineData("سلام دنیا", "ﻡﻼﺳ ﺎﻴﻧﺩ")]
         [InlineData("Hello سلام دنیا world", "Hello ﻡﻼﺳ ﺎﻴﻧﺩ world")]
-        public void J4_BackwardKeepsWordsInReadingOrder(string input, string expected)
+        public void BackwardKeepsWordsInReadingOrder(string input, string expected)
         {
             Assert.Equal(expected, RTLService.Convert(input, NumberFormat.Context, ConvertDirection.Backward));
         }
@@ -58,7 +58,7 @@ namespace RTL.Tests
         [Theory]
         [InlineData(LongPersian)]
         [InlineData("This is a long English line that wraps between its words")]
-        public void J5_WrapsWholeWordsToWidth(string input)
+        public void WrapsWholeWordsToWidth(string input)
         {
             var lines = RTLService.ConvertWordWrap(input, 100, new UnityFontInfo()).Split('\n');
             var words = input.Split(' ');
