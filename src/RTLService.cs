@@ -1254,9 +1254,9 @@ namespace RTL
 
                 //Arabic letters
 
-                case "ا":
                 // Case labels grouped together share one set of forms. Arguments run solo, begin,
                 // middle, end.
+                case "ا":
                 case "ﺍ":
                     return CheckExceptions(chars, ref i, "0xFE8D", "0xFE8D", "0xFE8E", "0xFE8E");
 
